@@ -411,12 +411,14 @@ namespace DrivePool.Integration.Info.Balancing
             if (moveTarget <= 0)
                 return new MoveResultInfo(1.0, 0, 0);
 
-            // Unlike filling, emptying with fewer than three states still runs the unprotected
-            // step for a ProtectedFiles request, because fileTypes is rewritten to
-            // UnprotectedFiles.
+            // As when filling, with fewer than three states protected data is never moved: an
+            // AllFiles request becomes unprotected only, and a ProtectedFiles request moves nothing.
             if ((fileTypes == FileTypes.AllFiles || fileTypes == FileTypes.ProtectedFiles) && BalanceStates.Count() < 3)
             {
-                fileTypes = FileTypes.UnprotectedFiles;
+                if (fileTypes == FileTypes.AllFiles)
+                    fileTypes = FileTypes.UnprotectedFiles;
+                else
+                    moveTarget = 0;
             }
 
             long moved = 0;
@@ -575,10 +577,12 @@ namespace DrivePool.Integration.Info.Balancing
                         foreach (PoolPartInfo pp in PoolParts)
                         {
                             // Zero-size parts are skipped to avoid dividing by zero. position is
-                            // not advanced for them, so a later part's Skip also covers parts
-                            // already visited.
+                            // still advanced, so a later part's Skip covers only the parts after it.
                             if (pp.TotalSize == 0)
+                            {
+                                position++;
                                 continue;
+                            }
 
                             double ppRatio = (double)pp.UsedSpace / (double)pp.TotalSize;
                             // Positive means this part is below the drive's average and should
@@ -639,7 +643,10 @@ namespace DrivePool.Integration.Info.Balancing
                         foreach (PoolPartInfo pp in PoolParts)
                         {
                             if (pp.TotalSize == 0)
+                            {
+                                position++;
                                 continue;
+                            }
 
                             double ppRatio = (double)pp.UsedSpace / (double)pp.TotalSize;
                             long ppMoveTarget = (long)((driveRatio - ppRatio) * pp.TotalSize);
