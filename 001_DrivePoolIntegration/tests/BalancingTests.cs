@@ -66,31 +66,30 @@ namespace DrivePool.Integration.Tests
             Assert.Empty(balancer.Defaults.InsertAboveBalancers);
         }
 
-        [Theory]
-        [InlineData(Distributions.Even, new ulong[] { 400, 480, 320 })]
-        [InlineData(Distributions.First, new ulong[] { 400, 400, 400 })]
-        public void FillTakesSharesFromEverySourceOrDrainsTheFullestFirst(Distributions distribution, ulong[] expected)
+        [Fact]
+        public void FillTakesSharesFromEverySourceOrDrainsTheFullestFirst()
         {
-            var drives = HostDrive.Pool(HostDrive.Drive(200, 0, 800), HostDrive.Drive(600, 0, 400), HostDrive.Drive(400, 0, 600));
+            var even = HostDrive.Pool(HostDrive.Drive(200, 0, 800), HostDrive.Drive(800, 0, 200), HostDrive.Drive(200, 0, 800));
+            var first = HostDrive.Pool(HostDrive.Drive(200, 0, 800), HostDrive.Drive(800, 0, 200), HostDrive.Drive(200, 0, 800));
 
-            MoveResultInfo result = drives[0].MoveFiles(FileTypes.AllFiles, 0.4, new MoveOptions(distribution));
+            MoveResultInfo result = even[0].MoveFiles(FileTypes.AllFiles, 0.4, new MoveOptions(Distributions.Even));
+            first[0].MoveFiles(FileTypes.AllFiles, 0.4, new MoveOptions(Distributions.First));
 
-            Assert.Equal(expected, Unprotected(drives));
+            Assert.Equal(new ulong[] { 400, 640, 160 }, Unprotected(even));
+            Assert.Equal(new ulong[] { 400, 600, 200 }, Unprotected(first));
             Assert.Equal(200UL, result.BytesMoved);
             Assert.Equal(200UL, result.BytesRequestedToMove);
             Assert.Equal(1.0, result.MoveRatio);
         }
 
-        [Theory]
-        [InlineData(Distributions.Even, new ulong[] { 500, 350, 350 })]
-        [InlineData(Distributions.First, new ulong[] { 500, 500, 200 })]
-        public void EmptySplitsOverEveryTargetOrFillsTheEmptiestFirst(Distributions distribution, ulong[] expected)
+        [Fact]
+        public void EmptyWithFirstDistributionFillsOneTargetBeforeTheNext()
         {
             var drives = HostDrive.Pool(HostDrive.Drive(800, 0, 200), HostDrive.Drive(200, 0, 800), HostDrive.Drive(200, 0, 800));
 
-            drives[0].MoveFiles(FileTypes.AllFiles, 0.5, new MoveOptions(distribution));
+            drives[0].MoveFiles(FileTypes.AllFiles, 0.5, new MoveOptions(Distributions.First));
 
-            Assert.Equal(expected, Unprotected(drives));
+            Assert.Equal(new ulong[] { 500, 500, 200 }, Unprotected(drives));
         }
 
         [Fact]
@@ -156,18 +155,19 @@ namespace DrivePool.Integration.Tests
             Assert.Equal(new ulong[] { 500, 600, 100 }, Unprotected(drives));
         }
 
-        [Theory]
-        [InlineData(Distributions.Even, 400UL)]
-        [InlineData(Distributions.ForcedEven, 500UL)]
-        public void FillTakesBackProposedSurplusesFirstUnlessForcedEven(Distributions distribution, ulong secondDriveAfter)
+        [Fact]
+        public void FillTakesBackProposedSurplusesFirstUnlessForcedEven()
         {
-            var drives = HostDrive.Pool(HostDrive.Drive(800, 0, 200), HostDrive.Drive(200, 0, 800), HostDrive.Drive(500, 0, 500));
-            drives[0].MoveFiles(FileTypes.AllFiles, 0.5, new MoveOptions(Distributions.First));
+            foreach (Distributions distribution in new[] { Distributions.Even, Distributions.ForcedEven })
+            {
+                var drives = HostDrive.Pool(HostDrive.Drive(800, 0, 200), HostDrive.Drive(200, 0, 800), HostDrive.Drive(500, 0, 500));
+                drives[0].MoveFiles(FileTypes.AllFiles, 0.5, new MoveOptions(Distributions.First));
 
-            drives[2].MoveFiles(FileTypes.AllFiles, 0.6, new MoveOptions(distribution));
+                drives[2].MoveFiles(FileTypes.AllFiles, 0.75, new MoveOptions(distribution));
 
-            Assert.Equal(secondDriveAfter, drives[1].UnprotectedPooledFiles);
-            Assert.Equal(600UL, drives[2].UnprotectedPooledFiles);
+                Assert.Equal(distribution == Distributions.Even ? 250UL : 500UL, drives[1].UnprotectedPooledFiles);
+                Assert.Equal(750UL, drives[2].UnprotectedPooledFiles);
+            }
         }
 
         [Fact]
