@@ -42,9 +42,10 @@ namespace DrivePool.Integration.Example
                 }
                 drives.Add(new HostBalanceStateInfo(parts, drives.Count + 1));
             }
-            foreach (HostBalanceStateInfo drive in drives)
+            HostBalanceStateInfo[] pool = drives.ToArray();
+            foreach (HostBalanceStateInfo drive in pool)
             {
-                drive.JoinPool(drives.ToArray());
+                drive.JoinPool(pool);
             }
 
             var balancer = new AverageFillBalancer(new BalancerActions());
@@ -52,9 +53,9 @@ namespace DrivePool.Integration.Example
             Console.WriteLine("Defaults: high priority {0}, enabled {1}, above {2}", balancer.Defaults.IsHighPriority, balancer.Defaults.IsEnabled,
                 string.Join(", ", balancer.Defaults.InsertAboveBalancers));
 
-            Print("Before", drives);
-            balancer.Balance(drives.ToArray());
-            Print("After", drives);
+            Print("Before", pool);
+            balancer.Balance(pool);
+            Print("After", pool);
             return 0;
         }
 
