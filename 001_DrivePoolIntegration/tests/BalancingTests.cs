@@ -123,8 +123,10 @@ namespace DrivePool.Integration.Tests
             drives[0].MoveFiles(FileTypes.AllFiles, 0.8);
             Assert.Equal(new ulong[] { 600, 0 }, Unprotected(drives));
 
-            Assert.Equal(0UL, drives[1].MoveFiles(FileTypes.ProtectedFiles, 1.0).BytesMoved);
-            Assert.Equal(0UL, drives[0].MoveFiles(FileTypes.ProtectedFiles, 0.0).BytesMoved);
+            MoveResultInfo fill = drives[1].MoveFiles(FileTypes.ProtectedFiles, 1.0);
+            MoveResultInfo empty = drives[0].MoveFiles(FileTypes.ProtectedFiles, 0.0);
+            Assert.Equal(new[] { 0UL, 0UL }, new[] { fill.BytesMoved, empty.BytesMoved });
+            Assert.Equal(new[] { 1.0, 1.0 }, new[] { fill.MoveRatio, empty.MoveRatio });
             Assert.Equal(new ulong[] { 600, 0 }, Unprotected(drives));
             Assert.Equal(new ulong[] { 200, 200 }, drives.Select(d => d.ProtectedPooledFiles));
         }

@@ -31,7 +31,7 @@ namespace DrivePoolWss62.Tests
         {
             if (_savedInstallLocation == null)
             {
-                Registry.LocalMachine.OpenSubKey(@"SOFTWARE\TeldeTo\DrivePool", true).DeleteValue("InstallLocation", false);
+                Registry.LocalMachine.CreateSubKey(@"SOFTWARE\TeldeTo\DrivePool").DeleteValue("InstallLocation", false);
             }
             else
             {

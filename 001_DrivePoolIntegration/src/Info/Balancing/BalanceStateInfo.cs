@@ -340,7 +340,7 @@ namespace DrivePool.Integration.Info.Balancing
                 if (fileTypes == FileTypes.AllFiles)
                     fileTypes = FileTypes.UnprotectedFiles;
                 else
-                    moveTarget = 0;
+                    return new MoveResultInfo(1.0, 0, 0);
             }
 
             long moved = 0;
@@ -418,7 +418,7 @@ namespace DrivePool.Integration.Info.Balancing
                 if (fileTypes == FileTypes.AllFiles)
                     fileTypes = FileTypes.UnprotectedFiles;
                 else
-                    moveTarget = 0;
+                    return new MoveResultInfo(1.0, 0, 0);
             }
 
             long moved = 0;
