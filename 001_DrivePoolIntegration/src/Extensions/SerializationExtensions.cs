@@ -14,8 +14,7 @@ namespace DrivePool.Integration.Extensions
             BinaryFormatter bf = new BinaryFormatter();
             bf.Serialize(ms, objectToClone);
             ms.Seek(0, SeekOrigin.Begin);
-            T o = (T)bf.Deserialize(ms);
-            return (T)o;
+            return (T)bf.Deserialize(ms);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace DrivePool.Integration.Info
                 // Moving pooled data onto this disk consumes free space, so both deltas are
                 // subtracted. Example: 100 free with a protected delta of +30 gives 70. A result
                 // below zero throws OverflowException.
-                return checked((ulong)((long)OriginalFreeSpace + (0 - ProposedProtectedPooledFilesDelta) + (0 - ProposedUnprotectedPooledFilesDelta)));
+                return checked((ulong)((long)OriginalFreeSpace - ProposedProtectedPooledFilesDelta - ProposedUnprotectedPooledFilesDelta));
             }
         }
         public Guid Uid { get; private set; }
