@@ -9,10 +9,10 @@ namespace DrivePool.Integration.Extensions
         /// Overflow throws OverflowException instead of wrapping, because LINQ has no ulong Sum. An
         /// empty sequence gives 0.
         /// </summary>
-        public static ulong Sum<T>(this IEnumerable<T> items, Func<T,ulong> predicate)
+        public static ulong Sum<T>(this IEnumerable<T> items, Func<T,ulong> selector)
         {
             ulong s = 0;
-            foreach(var item in items) s = checked(s + predicate(item));
+            foreach(var item in items) s = checked(s + selector(item));
             return s;
         }
     }

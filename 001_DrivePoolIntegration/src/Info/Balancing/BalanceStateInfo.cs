@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Collections;
 using DrivePool.Integration.Extensions;
-using DrivePool.Integration.Info.Balancing;
 
 namespace DrivePool.Integration.Info.Balancing
 {
@@ -590,10 +588,10 @@ namespace DrivePool.Integration.Info.Balancing
                             // receives 80.
                             long ppMoveTarget = (long)((driveRatio - ppRatio) * pp.TotalSize);
 
-                            var skippedParts = PoolParts.Skip(position);
+                            var laterParts = PoolParts.Skip(position);
                             if (ppMoveTarget > 0)
                             {
-                                ulong totalUnprotected = skippedParts.Sum(ppn => ppn.UnprotectedPooledFiles);
+                                ulong totalUnprotected = laterParts.Sum(ppn => ppn.UnprotectedPooledFiles);
                                 if (totalUnprotected != 0)
                                 {
                                     // Bytes are pulled from the later parts in proportion to their
@@ -603,7 +601,7 @@ namespace DrivePool.Integration.Info.Balancing
                                     long segMoveTarget = (long)(totalUnprotected * segmentRatio);
 
                                     pp.ProposedUnprotectedPooledFilesDelta += segMoveTarget;
-                                    foreach (PoolPartInfo ppn in skippedParts)
+                                    foreach (PoolPartInfo ppn in laterParts)
                                     {
                                         segMoveTarget = (long)(ppn.UnprotectedPooledFiles * segmentRatio);
                                         ppn.ProposedUnprotectedPooledFilesDelta -= segMoveTarget;
@@ -612,7 +610,7 @@ namespace DrivePool.Integration.Info.Balancing
                             }
                             else if (ppMoveTarget < 0)
                             {
-                                ulong totalFree = skippedParts.Sum(ppn => ppn.FreeSpace);
+                                ulong totalFree = laterParts.Sum(ppn => ppn.FreeSpace);
                                 if (totalFree != 0)
                                 {
                                     // The amount to give away is limited to this part's own
@@ -625,7 +623,7 @@ namespace DrivePool.Integration.Info.Balancing
                                     segMoveTarget = Math.Min(segMoveTarget, (long)pp.UnprotectedPooledFiles);
 
                                     pp.ProposedUnprotectedPooledFilesDelta -= segMoveTarget;
-                                    foreach (PoolPartInfo ppn in skippedParts)
+                                    foreach (PoolPartInfo ppn in laterParts)
                                     {
                                         segMoveTarget = (long)(ppn.FreeSpace * segmentRatio);
                                         ppn.ProposedUnprotectedPooledFilesDelta += segMoveTarget;
@@ -651,10 +649,10 @@ namespace DrivePool.Integration.Info.Balancing
                             double ppRatio = (double)pp.UsedSpace / (double)pp.TotalSize;
                             long ppMoveTarget = (long)((driveRatio - ppRatio) * pp.TotalSize);
 
-                            var skippedParts = PoolParts.Skip(position);
+                            var laterParts = PoolParts.Skip(position);
                             if (ppMoveTarget > 0)
                             {
-                                ulong totalProtected = skippedParts.Sum(ppn => ppn.ProtectedPooledFiles);
+                                ulong totalProtected = laterParts.Sum(ppn => ppn.ProtectedPooledFiles);
                                 if (totalProtected != 0)
                                 {
                                     double segmentRatio = (double)ppMoveTarget / (double)totalProtected;
@@ -662,7 +660,7 @@ namespace DrivePool.Integration.Info.Balancing
                                     long segMoveTarget = (long)(totalProtected * segmentRatio);
 
                                     pp.ProposedProtectedPooledFilesDelta += segMoveTarget;
-                                    foreach (PoolPartInfo ppn in skippedParts)
+                                    foreach (PoolPartInfo ppn in laterParts)
                                     {
                                         segMoveTarget = (long)(ppn.ProtectedPooledFiles * segmentRatio);
                                         ppn.ProposedProtectedPooledFilesDelta -= segMoveTarget;
@@ -671,7 +669,7 @@ namespace DrivePool.Integration.Info.Balancing
                             }
                             else if (ppMoveTarget < 0)
                             {
-                                ulong totalFree = skippedParts.Sum(ppn => ppn.FreeSpace);
+                                ulong totalFree = laterParts.Sum(ppn => ppn.FreeSpace);
                                 long moveLimit = Math.Min((long)pp.ProtectedPooledFiles, -ppMoveTarget);
                                 if (totalFree != 0)
                                 {
@@ -681,7 +679,7 @@ namespace DrivePool.Integration.Info.Balancing
                                     segMoveTarget = Math.Min(segMoveTarget, (long)pp.ProtectedPooledFiles);
 
                                     pp.ProposedProtectedPooledFilesDelta -= segMoveTarget;
-                                    foreach (PoolPartInfo ppn in skippedParts)
+                                    foreach (PoolPartInfo ppn in laterParts)
                                     {
                                         segMoveTarget = (long)(ppn.FreeSpace * segmentRatio);
                                         ppn.ProposedProtectedPooledFilesDelta += segMoveTarget;
