@@ -13,12 +13,11 @@ namespace DrivePoolWss62
         private const string _drivesGuid = "fa92039a-57a8-46d3-96e2-d4ed3ef0931f";
         private const string _foldersGuid = "cdecfa61-45ab-4cb5-8d1f-f2dd920c4699";
 
-        public PageAdorner() : base(new System.Guid(_foldersGuid), "TeldeTo DrivePool", "TeldeTo DrivePool") { }
+        public PageAdorner() : base(new Guid(_foldersGuid), "TeldeTo DrivePool", "TeldeTo DrivePool") { }
 
         public override ListColumnCollection<ListObject> CreateColumns()
         {
-            var columns = new ListColumnCollection<ListObject>();
-            return columns;
+            return new ListColumnCollection<ListObject>();
         }
 
         public override ListProviderAdorner CreateRefreshContext()
@@ -43,7 +42,7 @@ namespace DrivePoolWss62
         {
             // A missing key or value falls back to the empty default, which the next check turns
             // into a silent return.
-            var installLocation = System.Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\TeldeTo\DrivePool", "InstallLocation", ""));
+            var installLocation = Convert.ToString(Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\TeldeTo\DrivePool", "InstallLocation", ""));
 
             if (string.IsNullOrEmpty(installLocation)) return;
             

@@ -4,7 +4,6 @@ using System.Windows.Controls;
 using System.Reflection;
 using System.AddIn.Contract;
 using System.AddIn.Pipeline;
-using System.Diagnostics.Contracts;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows;
@@ -43,7 +42,7 @@ namespace DrivePoolWss62
         }
 
         public TabPageProvider()
-            : base(new Guid("{E5B44F0D-6595-48B4-92CC-79193C769BDA}"), "DRIVEPOOL", ResourceUI.Description)
+            : base(new Guid(GuidValue), "DRIVEPOOL", ResourceUI.Description)
         {
         }
 
@@ -58,14 +57,14 @@ namespace DrivePoolWss62
 
             var assemblyName = values[0];
 
-            return ResolveBalancerAssembly(assemblyName, InstallLocation);
+            return ResolveAssembly(assemblyName, InstallLocation);
         }
 
         /// <summary>
         /// Loads the first .dll or .exe in the directory whose base name matches, compared
         /// case-insensitively; returns null when none matches.
         /// </summary>
-        private static Assembly ResolveBalancerAssembly(string assemblyName, string directoryName)
+        private static Assembly ResolveAssembly(string assemblyName, string directoryName)
         {
             var directory = new DirectoryInfo(directoryName);
             foreach (var file in directory.EnumerateFiles())
@@ -123,8 +122,7 @@ namespace DrivePoolWss62
             // The initializer has already run when CreateDomain returns, so the slot is filled by
             // the time it is read.
             INativeHandleContract nativeHandleContract = (INativeHandleContract)domain.GetData(SlotName);
-            var control = FrameworkElementAdapters.ContractToViewAdapter(nativeHandleContract);
-            return control;
+            return FrameworkElementAdapters.ContractToViewAdapter(nativeHandleContract);
         }
 
         protected override object CreatePages()
